@@ -71,7 +71,7 @@ namespace BepInEx.Configuration
             else
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.AppendAllText(path, $"[{section}]\n## {description.Description}\n{key} = {Convert.ToString(defaultValue, CultureInfo.InvariantCulture)}\n\n");
+                File.AppendAllText(path, $"\n[{section}]\n## {description.Description}\n{key} = {Convert.ToString(defaultValue, CultureInfo.InvariantCulture)}\n\n");
             }
             if (description.AcceptableValues != null) value = (T)description.AcceptableValues.Clamp(value);
             return new ConfigEntry<T> { Value = value };

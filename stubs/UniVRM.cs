@@ -69,6 +69,7 @@ namespace UniVRM10
             object awaitCaller, object textureDeserializer, IMaterialDescriptorGenerator materialGenerator, object vrmMetaInformationCallback, CancellationToken ct)
         {
             var bytes = File.ReadAllBytes(path);
+            if (Encoding.ASCII.GetString(bytes, 0, 4) != "glTF") throw new FormatException(path + " is not a GLB file.");
             var gltf = JsonSerializer.Deserialize<glTF>(Encoding.UTF8.GetString(bytes, 20, BitConverter.ToInt32(bytes, 12)), new JsonSerializerOptions { IncludeFields = true });
             var root = new GameObject(Path.GetFileNameWithoutExtension(path));
             var runtime = root.AddComponent<RuntimeGltfInstance>();
