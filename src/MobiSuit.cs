@@ -228,6 +228,7 @@ namespace MobiSuitMod
                 loadFailed = true;
                 // Discards a partly built template so no half-imported model remains.
                 if (root != null) Destroy(root);
+                foreach (var resource in ownedResources) Destroy(resource);
                 Logger.LogError("Mobi VRM import failed; further attempts stopped. " + exception);
             }
             finally
