@@ -128,7 +128,7 @@ namespace MobiSuitMod
         /// Callback for TransferOwnership. It keeps each non-null resource handed over by UniGLTF
         /// in ownedResources.
         /// </summary>
-        private void d(VRMShaders.SubAssetKey key, UnityEngine.Object value)
+        private void TakeResource(VRMShaders.SubAssetKey key, UnityEngine.Object value)
         {
             if (value != null)
                 ownedResources.Add(value);
@@ -167,7 +167,7 @@ namespace MobiSuitMod
                 if (runtime != null)
                 {
                     var resourceOwner = runtime;
-                    TakeResponsibilityForDestroyObjectFunc takeResource = d;
+                    TakeResponsibilityForDestroyObjectFunc takeResource = TakeResource;
                     resourceOwner.TransferOwnership(takeResource);
                 }
 
