@@ -128,7 +128,7 @@ namespace MobiSuitMod
         /// Callback for TransferOwnership. It keeps each non-null resource handed over by UniGLTF
         /// in ownedResources.
         /// </summary>
-        private void TakeResource(VRMShaders.SubAssetKey key, UnityEngine.Object value)
+        private void TakeResource(SubAssetKey key, UnityEngine.Object value)
         {
             if (value != null)
                 ownedResources.Add(value);
@@ -141,7 +141,6 @@ namespace MobiSuitMod
         private async void LoadTemplate(Material gameMaterial)
         {
             loading = true;
-            Vrm10Instance importedInstance = null;
             GameObject root = null;
             MobiMaterialGenerator generator = null;
             try
@@ -151,9 +150,8 @@ namespace MobiSuitMod
 
                 Logger.LogInfo("Importing Mobi VRM. The first load may take a few seconds.");
                 generator = new MobiMaterialGenerator(gameMaterial);
-                importedInstance = await Vrm10.LoadPathAsync(
+                var instance = await Vrm10.LoadPathAsync(
                     path, true, ControlRigGenerationOption.None, false, null, null, generator, null, default);
-                var instance = importedInstance;
                 if (instance == null) throw new InvalidOperationException("UniVRM returned no model.");
 
                 root = instance.gameObject;
@@ -163,13 +161,8 @@ namespace MobiSuitMod
                 // The template must outlive scene loads because every later assignment reuses it.
                 DontDestroyOnLoad(root);
 
-                var runtime = root.GetComponent<UniGLTF.RuntimeGltfInstance>();
-                if (runtime != null)
-                {
-                    var resourceOwner = runtime;
-                    TakeResponsibilityForDestroyObjectFunc takeResource = TakeResource;
-                    resourceOwner.TransferOwnership(takeResource);
-                }
+                var runtime = root.GetComponent<RuntimeGltfInstance>();
+                if (runtime != null) runtime.TransferOwnership(TakeResource);
 
                 // Strip every script so only the skeleton and meshes remain.
                 foreach (var script in root.GetComponentsInChildren<MonoBehaviour>(true)) script.enabled = false;
